@@ -68,6 +68,7 @@ internal class Program
         Directory.CreateDirectory(workDir);
         var outDir = Path.Combine(workDir, "out");
         Directory.CreateDirectory(outDir);
+        var written = false;
 
         try
         {
@@ -151,6 +152,7 @@ internal class Program
         // as its replacement, so the count check after reloading can compare it with the source.
         src.TextureDict.BuildFromTextureList(kept);
         File.WriteAllBytes(output, src.Save());
+        written = true;
 
         // Verifiera omedelbart att vi producerat något spelbart: rubriken måste vara RSC7
         // och filen måste gå att läsa in igen.
@@ -186,9 +188,9 @@ internal class Program
         catch
         {
             // Any failure after writing, including a failed check, removes the output so a broken
-            // file is never left behind. The exception is then rethrown and reported as JSON by
-            // Main.
-            if (File.Exists(output))
+            // file is never left behind; a file this run did not write is left alone. The exception
+            // is then rethrown and reported as JSON by Main.
+            if (written && File.Exists(output))
             {
                 File.Delete(output); // ta bort en ev. felaktig utfil
             }
@@ -256,17 +258,18 @@ internal class Program
     /// är tom).</summary>
     internal static (int ExitCode, string Error) RunTexconv(string exe, string arguments)
     {
-        var proc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, arguments)
+        using var proc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, arguments)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
             CreateNoWindow = true,
         })!;
-        // Both streams are redirected. Reading stdout to the end before stderr can stall if
-        // texconv fills the stderr pipe first, because neither side then moves on.
+        // Both streams are redirected. stderr is read in the background while stdout is read to
+        // the end, so a full stderr pipe cannot stall texconv.
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         var stdout = proc.StandardOutput.ReadToEnd();
-        var stderr = proc.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         proc.WaitForExit();
         // Some tools write errors to stdout, so stdout is the fallback message when stderr is
         // empty.

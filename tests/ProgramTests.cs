@@ -120,6 +120,10 @@ public class ProgramTests
         {
             var failed = Run("reencode", input, output);
             Assert.StartsWith("texconv misslyckades", Json(failed.Out).GetProperty("skipped")[0].GetProperty("reason").GetString());
+
+            Environment.SetEnvironmentVariable("YTDTOOL_TEXCONV", "/nonexistent/texconv");
+            Assert.Equal(1, Run("reencode", input, input).Code);
+            Assert.True(File.Exists(input));
         }
         finally
         {
