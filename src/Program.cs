@@ -29,7 +29,7 @@ internal class Program
                 var ytd = Load(args[1]);
                 // totalBytes sums the data of every entry, so the same figure is used before and
                 // after re-encoding for comparison.
-                Print(new { ok = true, file = args[1], totalBytes = UniqueTotal(ytd), inspected = InspectUnique(ytd) });
+                Print(new { ok = true, file = args[1], totalBytes = TotalDataSize(ytd), inspected = InspectTextures(ytd) });
                 return 0;
             }
             if (args.Length >= 3 && args[0] == "reencode")
@@ -58,7 +58,7 @@ internal class Program
         var format = formatArg == "DXT1" ? "BC1_UNORM" : "BC3_UNORM";
 
         var src = Load(input);
-        var srcTotal = UniqueTotal(src);
+        var srcTotal = TotalDataSize(src);
         var srcTextures = src.TextureDict.Textures.data_items;
 
         var kept = new List<Texture>();
@@ -107,8 +107,8 @@ internal class Program
 
             // -m passes the source level count so the mip chain keeps its length, and -y lets
             // texconv overwrite a stale file in outDir.
-            var args1 = "-nologo -y -dx9 -f " + format + " -m " + tex.Levels + " -o \"" + outDir + "\" \"" + srcDds + "\"";
-            var (texExit, texErr) = RunTexconv(Texconv(), args1);
+            var texconvArgs = "-nologo -y -dx9 -f " + format + " -m " + tex.Levels + " -o \"" + outDir + "\" \"" + srcDds + "\"";
+            var (texExit, texErr) = RunTexconv(Texconv(), texconvArgs);
             // texconv keeps the input file name, so the result is looked up under the same
             // "t{idx}.dds" name in outDir.
             var outDds = Path.Combine(outDir, "t" + idx + ".dds");
@@ -171,7 +171,7 @@ internal class Program
             throw new Exception("Utfilen har fel antal texturer.");
         }
 
-        var outTotal = UniqueTotal(verify);
+        var outTotal = TotalDataSize(verify);
         Print(new
         {
             ok = true,
@@ -230,12 +230,12 @@ internal class Program
         return t.Data?.FullData?.Length ?? 0;
     }
 
-    internal static long UniqueTotal(YtdFile y)
+    internal static long TotalDataSize(YtdFile y)
     {
         return y.TextureDict.Textures.data_items.Sum(FullDataSize);
     }
 
-    internal static object InspectUnique(YtdFile y)
+    internal static object InspectTextures(YtdFile y)
     {
         return y.TextureDict.Textures.data_items
             .OrderByDescending(FullDataSize)
