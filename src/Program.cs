@@ -72,118 +72,118 @@ internal class Program
 
         try
         {
-        var idx = 0;
-        foreach (var tex in srcTextures)
-        {
-            idx++;
-            // With --only, membership alone picks the candidate; without it, every uncompressed
-            // texture is a candidate. A listed name that is already compressed is reported as
-            // skipped rather than silently kept.
-            if (only == null ? !IsUncompressed(tex.Format) : !only.Contains(tex.Name))
+            var idx = 0;
+            foreach (var tex in srcTextures)
             {
-                kept.Add(tex);
-                continue;
+                idx++;
+                // With --only, membership alone picks the candidate; without it, every uncompressed
+                // texture is a candidate. A listed name that is already compressed is reported as
+                // skipped rather than silently kept.
+                if (only == null ? !IsUncompressed(tex.Format) : !only.Contains(tex.Name))
+                {
+                    kept.Add(tex);
+                    continue;
+                }
+                if (!IsUncompressed(tex.Format))
+                {
+                    skipped.Add(new { name = tex.Name, reason = "redan komprimerad (" + tex.Format + ")" });
+                    kept.Add(tex);
+                    continue;
+                }
+                // Block compression works on 4x4 pixel blocks, so sides not divisible by 4 are left as
+                // they are. For example, 256x100 passes but 250x100 is kept unchanged.
+                if (tex.Width % 4 != 0 || tex.Height % 4 != 0)
+                {
+                    skipped.Add(new { name = tex.Name, reason = "mått " + tex.Width + "x" + tex.Height + " är inte delbara med 4" });
+                    kept.Add(tex);
+                    continue;
+                }
+
+                // Skriv den ursprungliga texturens DDS (alla mip‑nivåer, okomprimerad) och låt
+                // texconv block‑komprimera den till ett komprimerat DDS med texturens
+                // ursprungliga mått och mip‑kedja.
+                var srcDds = Path.Combine(workDir, "t" + idx + ".dds");
+                File.WriteAllBytes(srcDds, DDSIO.GetDDSFile(tex));
+
+                // -m passes the source level count so the mip chain keeps its length, and -y lets
+                // texconv overwrite a stale file in outDir.
+                var texconvArgs = "-nologo -y -dx9 -f " + format + " -m " + tex.Levels + " -o \"" + outDir + "\" \"" + srcDds + "\"";
+                var (texExit, texErr) = RunTexconv(Texconv(), texconvArgs);
+                // texconv keeps the input file name, so the result is looked up under the same
+                // "t{idx}.dds" name in outDir.
+                var outDds = Path.Combine(outDir, "t" + idx + ".dds");
+                if (texExit != 0 || !File.Exists(outDds))
+                {
+                    skipped.Add(new { name = tex.Name, reason = "texconv misslyckades: " + texErr.Trim() });
+                    kept.Add(tex);
+                    continue;
+                }
+
+                var outTex = DDSIO.GetTexture(File.ReadAllBytes(outDds));
+                // A changed size or mip count would no longer match the original, so such a result is
+                // dropped and the original is kept.
+                if (outTex.Width != tex.Width || outTex.Height != tex.Height || outTex.Levels != tex.Levels)
+                {
+                    skipped.Add(new { name = tex.Name, reason = "mått eller mips ändrades vid omkodning" });
+                    kept.Add(tex);
+                    continue;
+                }
+
+                // Behåll originalnamnet, namnhash och användningsmetadata på den omkodade texturen.
+                outTex.Name = tex.Name;
+                outTex.NameHash = tex.NameHash;
+                outTex.Usage = tex.Usage;
+                outTex.UsageFlags = tex.UsageFlags;
+                outTex.Unknown_32h = tex.Unknown_32h;
+
+                converted.Add(new { name = tex.Name, dimensions = tex.Width + "x" + tex.Height, fromFormat = tex.Format + "", toFormat = outTex.Format + "", fromBytes = FullDataSize(tex), toBytes = FullDataSize(outTex) });
+                kept.Add(outTex);
             }
-            if (!IsUncompressed(tex.Format))
+
+            // Nothing is written when no texture changed, so the output path is never created with an
+            // unchanged copy.
+            if (converted.Count == 0)
             {
-                skipped.Add(new { name = tex.Name, reason = "redan komprimerad (" + tex.Format + ")" });
-                kept.Add(tex);
-                continue;
+                Print(new { ok = false, error = "Inga texturer kodades om.", skipped });
+                return 1;
             }
-            // Block compression works on 4x4 pixel blocks, so sides not divisible by 4 are left as
-            // they are. For example, 256x100 passes but 250x100 is kept unchanged.
-            if (tex.Width % 4 != 0 || tex.Height % 4 != 0)
+
+            // kept holds every source texture exactly once, in source order, either as the original or
+            // as its replacement, so the count check after reloading can compare it with the source.
+            src.TextureDict.BuildFromTextureList(kept);
+            File.WriteAllBytes(output, src.Save());
+            written = true;
+
+            // Verifiera omedelbart att vi producerat något spelbart: rubriken måste vara RSC7
+            // och filen måste gå att läsa in igen.
+            var magic = new byte[4];
+            // ReadExactly throws on a file shorter than four bytes, and that also lands in the catch
+            // that deletes the output.
+            using (var fs = File.OpenRead(output)) { fs.ReadExactly(magic); }
+            if (Encoding.ASCII.GetString(magic) != "RSC7")
             {
-                skipped.Add(new { name = tex.Name, reason = "mått " + tex.Width + "x" + tex.Height + " är inte delbara med 4" });
-                kept.Add(tex);
-                continue;
+                throw new Exception("Utfilen saknar RSC7-huvud och kan inte laddas av spelet.");
             }
-
-            // Skriv den ursprungliga texturens DDS (alla mip‑nivåer, okomprimerad) och låt
-            // texconv block‑komprimera den till ett komprimerat DDS med texturens
-            // ursprungliga mått och mip‑kedja.
-            var srcDds = Path.Combine(workDir, "t" + idx + ".dds");
-            File.WriteAllBytes(srcDds, DDSIO.GetDDSFile(tex));
-
-            // -m passes the source level count so the mip chain keeps its length, and -y lets
-            // texconv overwrite a stale file in outDir.
-            var texconvArgs = "-nologo -y -dx9 -f " + format + " -m " + tex.Levels + " -o \"" + outDir + "\" \"" + srcDds + "\"";
-            var (texExit, texErr) = RunTexconv(Texconv(), texconvArgs);
-            // texconv keeps the input file name, so the result is looked up under the same
-            // "t{idx}.dds" name in outDir.
-            var outDds = Path.Combine(outDir, "t" + idx + ".dds");
-            if (texExit != 0 || !File.Exists(outDds))
+            var verify = Load(output);
+            // Kontrollera att texturantalet fortfarande stämmer (samma struktur).
+            if (verify.TextureDict.Textures.data_items.Length != srcTextures.Length)
             {
-                skipped.Add(new { name = tex.Name, reason = "texconv misslyckades: " + texErr.Trim() });
-                kept.Add(tex);
-                continue;
+                throw new Exception("Utfilen har fel antal texturer.");
             }
 
-            var outTex = DDSIO.GetTexture(File.ReadAllBytes(outDds));
-            // A changed size or mip count would no longer match the original, so such a result is
-            // dropped and the original is kept.
-            if (outTex.Width != tex.Width || outTex.Height != tex.Height || outTex.Levels != tex.Levels)
+            var outTotal = TotalDataSize(verify);
+            Print(new
             {
-                skipped.Add(new { name = tex.Name, reason = "mått eller mips ändrades vid omkodning" });
-                kept.Add(tex);
-                continue;
-            }
-
-            // Behåll originalnamnet, namnhash och användningsmetadata på den omkodade texturen.
-            outTex.Name = tex.Name;
-            outTex.NameHash = tex.NameHash;
-            outTex.Usage = tex.Usage;
-            outTex.UsageFlags = tex.UsageFlags;
-            outTex.Unknown_32h = tex.Unknown_32h;
-
-            converted.Add(new { name = tex.Name, dimensions = tex.Width + "x" + tex.Height, fromFormat = tex.Format + "", toFormat = outTex.Format + "", fromBytes = FullDataSize(tex), toBytes = FullDataSize(outTex) });
-            kept.Add(outTex);
-        }
-
-        // Nothing is written when no texture changed, so the output path is never created with an
-        // unchanged copy.
-        if (converted.Count == 0)
-        {
-            Print(new { ok = false, error = "Inga texturer kodades om.", skipped });
-            return 1;
-        }
-
-        // kept holds every source texture exactly once, in source order, either as the original or
-        // as its replacement, so the count check after reloading can compare it with the source.
-        src.TextureDict.BuildFromTextureList(kept);
-        File.WriteAllBytes(output, src.Save());
-        written = true;
-
-        // Verifiera omedelbart att vi producerat något spelbart: rubriken måste vara RSC7
-        // och filen måste gå att läsa in igen.
-        var magic = new byte[4];
-        // ReadExactly throws on a file shorter than four bytes, and that also lands in the catch
-        // that deletes the output.
-        using (var fs = File.OpenRead(output)) { fs.ReadExactly(magic); }
-        if (Encoding.ASCII.GetString(magic) != "RSC7")
-        {
-            throw new Exception("Utfilen saknar RSC7-huvud och kan inte laddas av spelet.");
-        }
-        var verify = Load(output);
-        // Kontrollera att texturantalet fortfarande stämmer (samma struktur).
-        if (verify.TextureDict.Textures.data_items.Length != srcTextures.Length)
-        {
-            throw new Exception("Utfilen har fel antal texturer.");
-        }
-
-        var outTotal = TotalDataSize(verify);
-        Print(new
-        {
-            ok = true,
-            input,
-            sourceBytes = srcTotal,
-            outputBytes = outTotal,
-            sourceMiB = Math.Round(srcTotal / 1048576.0, 2),
-            outputMiB = Math.Round(outTotal / 1048576.0, 2),
-            converted,
-            skipped
-        });
-        return 0;
+                ok = true,
+                input,
+                sourceBytes = srcTotal,
+                outputBytes = outTotal,
+                sourceMiB = Math.Round(srcTotal / 1048576.0, 2),
+                outputMiB = Math.Round(outTotal / 1048576.0, 2),
+                converted,
+                skipped
+            });
+            return 0;
         }
         catch
         {
